@@ -74,6 +74,7 @@ namespace DGJShell
             _tray.ContextMenu = BuildTrayMenu();
             _tray.Click += (s, e) => { var me = e as MouseEventArgs; if (me == null || me.Button == MouseButtons.Left) ShowFromTray(); };
             _tray.DoubleClick += (s, e) => ShowFromTray();
+            _tray.BalloonTipClicked += (s, e) => ShowFromTray();
             _tray.Visible = true;
 
             // 启动完成提示（更新落地）
@@ -114,6 +115,7 @@ namespace DGJShell
                 Hide();
             };
             KeyDown += (s, e) => { if (e.KeyCode == Keys.F2) ShowConfig(); };
+            KeyPreview = true;
             Disposed += (s, e) => { if (_tray != null) _tray.Visible = false; };
         }
 
