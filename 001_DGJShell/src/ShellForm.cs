@@ -115,7 +115,7 @@ namespace DGJShell
                 Hide();
             };
             KeyDown += (s, e) => { if (e.KeyCode == Keys.F2) ShowConfig(); };
-            KeyPreview = true;
+            _wv.KeyDown += (s, e) => OnKeyDown(e); // 页面内按键由浏览器控件转交窗体
             Disposed += (s, e) => { if (_tray != null) _tray.Visible = false; };
         }
 
@@ -130,7 +130,8 @@ namespace DGJShell
                 _wv.CoreWebView2.Settings.IsZoomControlEnabled = false;
                 _wv.CoreWebView2.Settings.IsStatusBarEnabled = false;
                 _wv.CoreWebView2.NewWindowRequested += (s, e) => {
-                    try { Process.Start(new ProcessStartInfo(e.Uri) { UseShellExecute = true }); } catch { }
+                    // 仅 http/https 交给系统浏览器，其他协议与本地路径不执行
+                    try { string sch = new Uri(e.Uri).Scheme; if (sch == Uri.UriSchemeHttp || sch == Uri.UriSchemeHttps) Process.Start(new ProcessStartInfo(e.Uri) { UseShellExecute = true }); } catch { }
                     e.Handled = true;
                 };
                 _wv.CoreWebView2.WebMessageReceived += OnWebMessage;
@@ -278,6 +279,7 @@ namespace DGJShell
                 string json;
                 using (var wc = new WebClient()) {
                     wc.Proxy = null;
+                    wc.Encoding = Encoding.UTF8; // 未声明 charset 时按 UTF-8 解码
                     json = wc.DownloadString(versionUrl);
                 }
                 string newVer = ExtractJsonString(json, "version");
@@ -352,13 +354,12 @@ namespace DGJShell
             sb.AppendLine("  ping 127.0.0.1 -n 3 >nul");
             sb.AppendLine("  goto retry");
             sb.AppendLine(")");
+            // 解压成功后才写 update.done 触发新版启动消息（版本号已逐段校验为数字）
+            sb.AppendLine(">\"" + Path.Combine(dir8, "update.done") + "\" echo " + newVer);
             sb.AppendLine(":startapp");
             sb.AppendLine("if exist \"" + newExe8 + "\" (start \"\" \"" + newExe8 + "\") else (start \"\" \"" + exe8 + "\")");
             sb.AppendLine("del \"" + bat8 + "\"");
             File.WriteAllText(bat, sb.ToString(), Encoding.Default);
-
-            // 写 update.done 触发新版启动消息
-            try { File.WriteAllText(Path.Combine(dir, "update.done"), newVer ?? "", new UTF8Encoding(false)); } catch {}
 
             Process.Start(new ProcessStartInfo("cmd.exe", "/c \"" + bat + "\"") { CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden });
             try { BeginInvoke((MethodInvoker)(() => { if (_tray != null) _tray.Visible = false; Application.Exit(); })); } catch { Environment.Exit(0); }

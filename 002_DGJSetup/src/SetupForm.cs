@@ -141,11 +141,9 @@ namespace DGJSetup
             sb.AppendLine("del \"" + Path.Combine(desktop, "宜叙大管家.lnk") + "\" 2>nul");
             sb.AppendLine("del \"" + Path.Combine(programs, "宜叙大管家.lnk") + "\" 2>nul");
             // The install folder is given via %LOCALAPPDATA% to match the path built in Install;
-            // the config folder under ApplicationData is not removed.
-            sb.AppendLine("rmdir /s /q \"%LOCALAPPDATA%\\DalnonexDaguanjia\"");
-            sb.AppendLine("echo.");
-            sb.AppendLine("echo 卸载完成。");
-            sb.AppendLine("pause");
+            // the config folder under ApplicationData is not removed. The script lies in that folder,
+            // so the rest runs on the same line: "(goto) 2>nul" ends the script without reading it again.
+            sb.AppendLine("(goto) 2>nul & rmdir /s /q \"%LOCALAPPDATA%\\DalnonexDaguanjia\" & echo. & echo 卸载完成。 & pause");
             File.WriteAllText(Path.Combine(installDir, "卸载.bat"), sb.ToString(), new UTF8Encoding(false));
         }
 
