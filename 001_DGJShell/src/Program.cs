@@ -15,7 +15,7 @@ namespace DGJShell
         [STAThread]
         static void Main()
         {
-            // ✅ 强制启用 TLS 1.2（解决 WebView2 / Cloudflare / HTTPS 加载问题）
+            // 强制启用 TLS 1.2（解决 WebView2 / Cloudflare / HTTPS 加载问题）
             try
             {
                 // OR-ing adds TLS 1.2 without dropping protocols already enabled.

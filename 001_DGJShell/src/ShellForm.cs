@@ -50,7 +50,7 @@ namespace DGJShell
             _cfgFile = Path.Combine(_cfgDir, "config.ini");
             _serverUrl = LoadServerUrl();
 
-            Text = "宜叙大管家 v1.0.8.4";
+            Text = "宜叙大管家 v" + Program.ClientVersion;
             ClientSize = new Size(560, 800);
             MinimumSize = new Size(400, 620);
             StartPosition = FormStartPosition.Manual;
@@ -70,7 +70,7 @@ namespace DGJShell
             // 系统托盘
             _tray = new NotifyIcon();
             _tray.Icon = Icon;
-            _tray.Text = "宜叙大管家 v1.0.8.4";
+            _tray.Text = "宜叙大管家 v" + Program.ClientVersion;
             _tray.ContextMenu = BuildTrayMenu();
             _tray.Click += (s, e) => { var me = e as MouseEventArgs; if (me == null || me.Button == MouseButtons.Left) ShowFromTray(); };
             _tray.DoubleClick += (s, e) => ShowFromTray();
@@ -102,7 +102,7 @@ namespace DGJShell
 
             // 命名事件监听：收到信号时显示窗口
             try {
-                _showEvent = new EventWaitHandle(false, EventResetMode.AutoReset, "CalnoLia_Daguanjia_ShowEvent");
+                _showEvent = new EventWaitHandle(false, EventResetMode.AutoReset, Program.ShowEventName);
                 ThreadPool.RegisterWaitForSingleObject(_showEvent, (state, timedOut) => {
                     try { BeginInvoke((MethodInvoker)(() => ShowFromTray())); } catch { }
                 }, null, -1, false);
@@ -131,7 +131,7 @@ namespace DGJShell
                 _wv.CoreWebView2.Settings.IsStatusBarEnabled = false;
                 _wv.CoreWebView2.NewWindowRequested += (s, e) => {
                     // 仅 http/https 交给系统浏览器，其他协议与本地路径不执行
-                    try { string sch = new Uri(e.Uri).Scheme; if (sch == Uri.UriSchemeHttp || sch == Uri.UriSchemeHttps) Process.Start(new ProcessStartInfo(e.Uri) { UseShellExecute = true }); } catch { }
+                    try { string scheme = new Uri(e.Uri).Scheme; if (scheme == Uri.UriSchemeHttp || scheme == Uri.UriSchemeHttps) Process.Start(new ProcessStartInfo(e.Uri) { UseShellExecute = true }); } catch { }
                     e.Handled = true;
                 };
                 _wv.CoreWebView2.WebMessageReceived += OnWebMessage;
@@ -167,7 +167,7 @@ namespace DGJShell
             _flashing = true;
             if (!_flashTimer.Enabled) _flashTimer.Start();
             FlashTaskbar();
-            if (Visible) { } else {
+            if (!Visible) {
                 try { _tray.ShowBalloonTip(3000, "宜叙大管家", "您有新的消息，点击此处查看", ToolTipIcon.Info); } catch { }
             }
         }
@@ -284,13 +284,13 @@ namespace DGJShell
                 }
                 string newVer = ExtractJsonString(json, "version");
                 if (string.IsNullOrEmpty(newVer)) return;
-                bool _oldFour = ("1.0.8.4").Split('.').Length >= 4, _newFour = newVer.Split('.').Length >= 4;
-                bool _isNewer = (_oldFour != _newFour) ? _newFour : VersionGreater(newVer, "1.0.8.4");
-                if (!_isNewer) return;
+                bool currentHasFourParts = Program.ClientVersion.Split('.').Length >= 4, newHasFourParts = newVer.Split('.').Length >= 4;
+                bool isNewer = (currentHasFourParts != newHasFourParts) ? newHasFourParts : VersionGreater(newVer, Program.ClientVersion);
+                if (!isNewer) return;
 
                 string note = ExtractJsonString(json, "note");
                 DialogResult dr = MessageBox.Show(
-                    "检测到新版本 " + newVer + "（当前 v1.0.8.4）。\n\n" + (string.IsNullOrEmpty(note) ? "" : "更新说明：" + note + "\n\n") + "是否立即更新？",
+                    "检测到新版本 " + newVer + "（当前 v" + Program.ClientVersion + "）。\n\n" + (string.IsNullOrEmpty(note) ? "" : "更新说明：" + note + "\n\n") + "是否立即更新？",
                     "宜叙大管家 - 客户端更新", MessageBoxButtons.YesNo, MessageBoxIcon.Information);
                 if (dr != DialogResult.Yes) return;
 
