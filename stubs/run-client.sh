@@ -9,4 +9,4 @@ trap 'kill $server' EXIT
 cfg="${XDG_CONFIG_HOME:-$HOME/.config}/RennoFen/Daguanjia"
 mkdir -p "$cfg"
 printf 'http://127.0.0.1:%s' "$port" > "$cfg/config.ini"
-mono "$here/../001_DGJShell/bin/Debug/net48/daguanjia.exe"
+mono "$here/../DGJShell/bin/Debug/net48/daguanjia.exe"
